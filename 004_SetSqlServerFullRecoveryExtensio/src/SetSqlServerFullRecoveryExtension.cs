@@ -2,6 +2,7 @@ using FM.Update.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
+using System.Linq;
 using System.Data.SqlClient;
 
 namespace SetSqlServerFullRecoveryExtension
@@ -42,9 +43,9 @@ namespace SetSqlServerFullRecoveryExtension
             using (var connection = new SqlConnection(connectionString))
             {
                 connection.Open();
-                // The names are produced lazily over this same open connection while each ALTER
-                // runs.
-                foreach (string databaseName in GetAllFmDatabasesNames(connection))
+                // All names are read before the first ALTER runs, since an open reader on this
+                // connection would make each command fail.
+                foreach (string databaseName in GetAllFmDatabasesNames(connection).ToList())
                 {
                     // Doubling "]" keeps a name such as "a]b" inside its brackets as [a]]b]. The
                     // name is compared as a parameter, so no escaping is needed there. If no

@@ -1,0 +1,8 @@
+namespace FestCertificatesExtension
+{
+    using FM.Update.Extensions;
+
+    public interface IFestCertificatesExtension : IUpdateExtension
+    {
+    }
+}

@@ -1,0 +1,7 @@
+using FM.Update.Extensions;
+namespace ReplaceBuypassRootCertificateExtension
+{
+    public interface IReplaceBuypassRootCertificateExtension : IUpdateExtension
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using FM.Update.Extensions;
+
+namespace SetSqlServerFullRecoveryExtension
+{
+    public interface ISetSqlServerFullRecoveryExtension : IUpdateExtension
+    {
+    }
+}

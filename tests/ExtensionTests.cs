@@ -1,0 +1,133 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+using static Security.Tests.Support;
+
+namespace Security.Tests
+{
+    public class ExtensionTests
+    {
+        [Fact]
+        public void TheFourExtensionsAreComposedFromTheirBuildFolders()
+        {
+            var extensions = Example.Program.Compose(new[]
+            {
+                "001_FestCertificatesExtension", "002_ReplaceBuypassRootCertificateExt", "003_RfCertificate20", "004_SetSqlServerFullRecoveryExtensio"
+            }.Select(BuildFolder));
+
+            Assert.Equal(new[]
+            {
+                "BP CA Sertifikat i FEST: True",
+                "Replace expired Buypass Root Certificate: True",
+                "Sertifikat i Reseptformidleren 2015-2018: True",
+                "Set the FM database to FULL RECOVERY: False"
+            }, extensions.Select(e => $"{e.Name}: {e.RunOnce}").OrderBy(s => s, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void FestInstallsBothCertificatesIntoRootAndNothingOnASecondRun()
+        {
+            var certificates = Certificates("001_FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
+            WithoutInStore(StoreName.Root, certificates, () =>
+            {
+                var extension = Extension("001_FestCertificatesExtension");
+                var log = new ListLogger();
+                Assert.True(extension.Run(log, null));
+                Assert.All(certificates, certificate => Assert.True(InStore(StoreName.Root, certificate)));
+                Assert.Contains("CN=Placeholder for BPClass2RootCA.cer, O=Security placeholder, C=NO installed.", log.Lines);
+                Assert.Contains("CN=Placeholder for BPClass2CA2.cer, O=Security placeholder, C=NO installed.", log.Lines);
+
+                var rerun = new ListLogger();
+                Assert.True(extension.Run(rerun, null));
+                Assert.DoesNotContain(rerun.Lines, line => line != null && line.Contains("Placeholder"));
+            });
+        }
+
+        [Fact]
+        public void ReplaceBuypassRootInstallsTheNewRootAndGrantsAccess()
+        {
+            var certificates = Certificates("002_ReplaceBuypassRootCertificateExt", "bpcl3-ext.cer");
+            WithoutInStore(StoreName.Root, certificates, () =>
+            {
+                var log = new ListLogger();
+                Assert.True(Extension("002_ReplaceBuypassRootCertificateExt").Run(log, null));
+                Assert.True(InStore(StoreName.Root, certificates[0]));
+                Assert.Contains("Access to the new Certificate added to the Network Service user.", log.Lines);
+                Assert.DoesNotContain(log.Lines, line => line != null && line.StartsWith("Error when setting certificate access"));
+            });
+        }
+
+        [Fact]
+        public void FullRecoveryIsSetOnTheFmDatabaseAndItsDocumentsDatabases()
+        {
+            using (var server = new SqlServerStandIn("FM SIMPLE\nFM.Documents.A SIMPLE\nFM.Documents.B FULL\nOther SIMPLE\n"))
+            {
+                var log = new ListLogger();
+                Assert.True(Extension("004_SetSqlServerFullRecoveryExtensio").Run(log, server.ConnectionString("FM")));
+                Assert.Equal(new[] { "FM FULL", "FM.Documents.A FULL", "FM.Documents.B FULL", "Other SIMPLE" }, server.State);
+                Assert.Equal(new[]
+                {
+                    "SQL Server database [FM] successfully configured",
+                    "SQL Server database [FM.Documents.B] successfully configured",
+                    "SQL Server database [FM.Documents.A] successfully configured"
+                }, log.Lines.Skip(1));
+            }
+        }
+
+        [Fact]
+        public void RfCertificateInstallsItsCertificatesAndWritesThemToTheFmDatabase()
+        {
+            var rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
+            var roots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
+            WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, roots, () =>
+            {
+                using (var server = new SqlServerStandIn("FM SIMPLE\n RF.Certificate=old\n RF.DnsIdentity=old\n RF.Id=old\nOther SIMPLE\n RF.Id=other\n"))
+                {
+                    Assert.True(Extension("003_RfCertificate20").Run(new ListLogger(), server.ConnectionString("FM")));
+                    Assert.All(roots, certificate => Assert.True(InStore(StoreName.Root, certificate)));
+                    Assert.True(InStore(StoreName.My, rf[0]));
+                    Assert.Equal(new[]
+                    {
+                        "FM SIMPLE", "RF.Certificate=" + rf[0].Thumbprint, "RF.DnsIdentity=Placeholder for RF_sert_2015_2018_krypt_Prod.cer",
+                        "RF.Id=987654321", "Other SIMPLE", "RF.Id=other"
+                    }, server.State);
+                }
+            }));
+        }
+
+        [Fact]
+        public void RfCertificateLogsAMissingSystemConfigurationRowAndStillSetsTheOthers()
+        {
+            var rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
+            var roots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
+            WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, roots, () =>
+            {
+                using (var server = new SqlServerStandIn("FM SIMPLE\n RF.DnsIdentity=\n RF.Id=\n"))
+                {
+                    var log = new ListLogger();
+                    // The root step's success is enough for Run.
+                    Assert.True(Extension("003_RfCertificate20").Run(log, server.ConnectionString("FM")));
+                    Assert.Contains("The certificate was installed but it was not possible to set it on the FM database.", log.Lines);
+                    Assert.Contains("RF Certificate failed to install correctly.", log.Lines);
+                    Assert.Contains("RF.Id=987654321", server.State);
+                }
+            }));
+        }
+
+        [Fact]
+        public void ParseReadsOneFieldOfASubject()
+        {
+            var parse = (Func<string, string, string>)Delegate.CreateDelegate(typeof(Func<string, string, string>),
+                Extension("003_RfCertificate20").GetType().GetMethod("Parse"));
+            const string subject = "CN=rf.example, SERIALNUMBER=123456789, O=Org, C=NO";
+
+            Assert.Equal("rf.example", parse(subject, "CN"));
+            Assert.Equal("123456789", parse(subject, "SERIALNUMBER="));
+            Assert.Equal("NO", parse(subject, "C"));
+            Assert.Null(parse(subject, "OU"));
+            Assert.Null(parse("CN=, O=Org", "CN"));
+            Assert.Null(parse(null, "CN"));
+        }
+    }
+}
