@@ -8,6 +8,12 @@ namespace Security.Tests
 {
     public class ExtensionTests
     {
+        private static readonly X509Certificate2[] rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
+        private static readonly X509Certificate2[] rfRoots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
+
+        private static void WithoutRfCertificates(Action body) =>
+            WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, rfRoots, body));
+
         [Fact]
         public void TheFourExtensionsAreComposedFromTheirBuildFolders()
         {
@@ -78,14 +84,12 @@ namespace Security.Tests
         [Fact]
         public void RfCertificateInstallsItsCertificatesAndWritesThemToTheFmDatabase()
         {
-            var rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
-            var roots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
-            WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, roots, () =>
+            WithoutRfCertificates(() =>
             {
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.Certificate=old\n RF.DnsIdentity=old\n RF.Id=old\nOther SIMPLE\n RF.Id=other\n"))
                 {
                     Assert.True(Extension("003_RfCertificate20").Run(new ListLogger(), server.ConnectionString("FM")));
-                    Assert.All(roots, certificate => Assert.True(InStore(StoreName.Root, certificate)));
+                    Assert.All(rfRoots, certificate => Assert.True(InStore(StoreName.Root, certificate)));
                     Assert.True(InStore(StoreName.My, rf[0]));
                     Assert.Equal(new[]
                     {
@@ -93,15 +97,13 @@ namespace Security.Tests
                         "RF.Id=987654321", "Other SIMPLE", "RF.Id=other"
                     }, server.State);
                 }
-            }));
+            });
         }
 
         [Fact]
         public void RfCertificateLogsAMissingSystemConfigurationRowAndStillSetsTheOthers()
         {
-            var rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
-            var roots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
-            WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, roots, () =>
+            WithoutRfCertificates(() =>
             {
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.DnsIdentity=\n RF.Id=\n"))
                 {
@@ -112,7 +114,7 @@ namespace Security.Tests
                     Assert.Contains("RF Certificate failed to install correctly.", log.Lines);
                     Assert.Contains("RF.Id=987654321", server.State);
                 }
-            }));
+            });
         }
 
         [Fact]
