@@ -24,11 +24,11 @@ namespace Security.Tests
 
     public static class Support
     {
-        private static readonly string testFolder = AppDomain.CurrentDomain.BaseDirectory;
+        internal static readonly DirectoryInfo TestFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
 
         // tests/bin/<configuration>/net48 beside <folder>/bin/<configuration>/net48
-        public static string BuildFolder(string folder) => Path.Combine(testFolder, "..", "..", "..", "..", folder,
-            "bin", Path.GetFileName(Path.GetDirectoryName(testFolder)), "net48");
+        public static string BuildFolder(string folder) => Path.Combine(TestFolder.FullName, "..", "..", "..", "..", folder,
+            "bin", TestFolder.Parent.Name, "net48");
 
         public static IUpdateExtension Extension(string folder) => Example.Program.Compose(new[] { BuildFolder(folder) }).Single();
 
@@ -89,7 +89,7 @@ namespace Security.Tests
             listener.Start();
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            process = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe"),
+            process = Process.Start(new ProcessStartInfo(Path.Combine(Support.TestFolder.FullName, "SqlServer.exe"),
                 $"{port} \"{StatePath}\"") { UseShellExecute = false, RedirectStandardOutput = true });
             process.StandardOutput.ReadLine(); // listening
         }
