@@ -108,13 +108,30 @@ namespace Security.Tests
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.DnsIdentity=\n RF.Id=\n"))
                 {
                     var log = new ListLogger();
-                    // The root step's success is enough for Run.
-                    Assert.True(Extension("003_RfCertificate20").Run(log, server.ConnectionString("FM")));
+                    Assert.False(Extension("003_RfCertificate20").Run(log, server.ConnectionString("FM")));
                     Assert.Contains("The certificate was installed but it was not possible to set it on the FM database.", log.Lines);
                     Assert.Contains("RF Certificate failed to install correctly.", log.Lines);
                     Assert.Contains("RF.Id=987654321", server.State);
                 }
             });
+        }
+
+        [Fact]
+        public void NetworkServiceIsGrantedAccessInTheStoreThatEachNewCertificateWentInto()
+        {
+            var fest = Certificates("001_FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
+            WithoutRfCertificates(() => WithoutInStore(StoreName.Root, fest, () =>
+            {
+                using (var server = new SqlServerStandIn("FM SIMPLE\n RF.Certificate=\n RF.DnsIdentity=\n RF.Id=\n"))
+                {
+                    var output = RunExample(server.ConnectionString("FM"), "001_FestCertificatesExtension", "003_RfCertificate20");
+                    string Granted(X509Certificate2 certificate, string store) =>
+                        $"Granted NETWORK SERVICE access to \"{certificate.Subject}\" in LOCAL_MACHINE\\{store}.";
+                    Assert.Contains(Granted(fest[1], "Root"), output);
+                    Assert.Contains(Granted(rfRoots[1], "Root"), output);
+                    Assert.Contains(Granted(rf[0], "My"), output);
+                }
+            }));
         }
 
         [Fact]

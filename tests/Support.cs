@@ -32,6 +32,17 @@ namespace Security.Tests
 
         public static IUpdateExtension Extension(string folder) => Example.Program.Compose(new[] { BuildFolder(folder) }).Single();
 
+        /// <summary>Runs the example as the updater would, on these extension folders, and returns what it printed.</summary>
+        public static string RunExample(string connectionString, params string[] folders)
+        {
+            var process = Process.Start(new ProcessStartInfo(Path.Combine(TestFolder.FullName, "Example.exe"),
+                $"\"{connectionString}\" " + string.Join(" ", folders.Select(folder => $"\"{BuildFolder(folder)}\"")))
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
         public static X509Certificate2[] Certificates(string folder, params string[] files) =>
             files.Select(file => new X509Certificate2(Path.Combine(BuildFolder(folder), file))).ToArray();
 

@@ -131,7 +131,7 @@ namespace FestCertificatesExtension
 
             var startInfo = new ProcessStartInfo
             {
-                Arguments = $@"-g -c LOCAL_MACHINE\MY -s ""{escapedSubject}"" -a ""{networkServiceUsername}""",
+                Arguments = $@"-g -c LOCAL_MACHINE\Root -s ""{escapedSubject}"" -a ""{networkServiceUsername}""",
                 CreateNoWindow = true,
                 FileName = Path.Combine(di.FullName, "winhttpcertcfg.exe"),
                 UseShellExecute = true

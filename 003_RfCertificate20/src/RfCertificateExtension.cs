@@ -53,10 +53,9 @@ namespace RfCertificate_2_0
             var rootCertSuccess = InstallRootCertificates();
             // Install the rf certificate
             var certSuccess = InstallCertificate();
-            // The overall result is true when either step succeeds, so a failed root install alone
-            // does not fail the run. The roots are installed first because the RF certificate
-            // depends on them.
-            return rootCertSuccess || certSuccess;
+            // The run succeeds only when both steps succeed, so a failed step is retried on the
+            // next update. The roots are installed first because the RF certificate depends on them.
+            return rootCertSuccess && certSuccess;
         }
 
         private bool InstallCertificate()
@@ -102,7 +101,7 @@ namespace RfCertificate_2_0
                     store.Add(cert);
 
                     log.LogProgress("RF Certificate installed.");
-                    friendlyName = cert.FriendlyName;
+                    friendlyName = cert.Subject;
                     var thumbprint = cert.Thumbprint;
                     // Parse returns null when a field is absent, and the setters then store an
                     // empty string.
@@ -141,7 +140,7 @@ namespace RfCertificate_2_0
             }
 
             // Access is granted only when the store add and all three database updates succeeded
-            // and the certificate has a non-blank friendly name.
+            // and the certificate has a non-blank subject.
             if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName))
             {
                 // If we successfully added the certificate we need to give
@@ -149,7 +148,7 @@ namespace RfCertificate_2_0
                 try
                 {
                     // Give the network service user access to the private key
-                    GiveNetworkServiceUserAccess(friendlyName);
+                    GiveNetworkServiceUserAccess(friendlyName, "MY");
 
                     log.LogProgress(
                         "Access to the new Certificate added to the Network Service user.");
@@ -255,7 +254,7 @@ namespace RfCertificate_2_0
                 try
                 {
                     // Give the network service user access to the private key
-                    GiveNetworkServiceUserAccess(friendlyName);
+                    GiveNetworkServiceUserAccess(friendlyName, "Root");
 
                     log.LogProgress("Access to the new Certificates added to the Network Service user.");
                 }
@@ -323,7 +322,8 @@ namespace RfCertificate_2_0
         /// Gives the network service user access to the certificate for the certificate
         /// </summary>
         /// <param name="subject">The subject used to identify the certificate</param>
-        private void GiveNetworkServiceUserAccess(string subject)
+        /// <param name="store">The LocalMachine store that holds the certificate</param>
+        private void GiveNetworkServiceUserAccess(string subject, string store)
         {
             var acc = new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null);
             // Get the name (Network service is not included in BUILTIN\USERS)
@@ -334,7 +334,7 @@ namespace RfCertificate_2_0
 
             var startInfo = new ProcessStartInfo
                 {
-                    Arguments = string.Format("-g -c LOCAL_MACHINE\\MY -s \"{0}\" -a \"{1}\"", subject, accName), 
+                    Arguments = string.Format("-g -c LOCAL_MACHINE\\{2} -s \"{0}\" -a \"{1}\"", subject, accName, store), 
                     CreateNoWindow = true, 
                     FileName = Path.Combine(dir.FullName, "winhttpcertcfg.exe"),
                     UseShellExecute = true
