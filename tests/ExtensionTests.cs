@@ -8,8 +8,8 @@ namespace Security.Tests
 {
     public class ExtensionTests
     {
-        private static readonly X509Certificate2[] rf = Certificates("003_RfCertificate20", "RF_sert_2015_2018_krypt_Prod.cer");
-        private static readonly X509Certificate2[] rfRoots = Certificates("003_RfCertificate20", "BPClass3RootCA.cer", "BPClass3CA3.cer");
+        private static readonly X509Certificate2[] rf = Certificates("RfCertificate_2_0", "RF_sert_2015_2018_krypt_Prod.cer");
+        private static readonly X509Certificate2[] rfRoots = Certificates("RfCertificate_2_0", "BPClass3RootCA.cer", "BPClass3CA3.cer");
 
         private static void WithoutRfCertificates(Action body) =>
             WithoutInStore(StoreName.My, rf, () => WithoutInStore(StoreName.Root, rfRoots, body));
@@ -19,7 +19,7 @@ namespace Security.Tests
         {
             var extensions = Example.Program.Compose(new[]
             {
-                "001_FestCertificatesExtension", "002_ReplaceBuypassRootCertificateExt", "003_RfCertificate20", "004_SetSqlServerFullRecoveryExtensio"
+                "FestCertificatesExtension", "ReplaceBuypassRootCertificateExtension", "RfCertificate_2_0", "SetSqlServerFullRecoveryExtension"
             }.Select(BuildFolder));
 
             Assert.Equal(new[]
@@ -34,10 +34,10 @@ namespace Security.Tests
         [Fact]
         public void FestInstallsBothCertificatesIntoRootAndNothingOnASecondRun()
         {
-            var certificates = Certificates("001_FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
+            var certificates = Certificates("FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
             WithoutInStore(StoreName.Root, certificates, () =>
             {
-                var extension = Extension("001_FestCertificatesExtension");
+                var extension = Extension("FestCertificatesExtension");
                 var log = new ListLogger();
                 Assert.True(extension.Run(log, null));
                 Assert.All(certificates, certificate => Assert.True(InStore(StoreName.Root, certificate)));
@@ -53,11 +53,11 @@ namespace Security.Tests
         [Fact]
         public void ReplaceBuypassRootInstallsTheNewRootAndGrantsAccess()
         {
-            var certificates = Certificates("002_ReplaceBuypassRootCertificateExt", "bpcl3-ext.cer");
+            var certificates = Certificates("ReplaceBuypassRootCertificateExtension", "bpcl3-ext.cer");
             WithoutInStore(StoreName.Root, certificates, () =>
             {
                 var log = new ListLogger();
-                Assert.True(Extension("002_ReplaceBuypassRootCertificateExt").Run(log, null));
+                Assert.True(Extension("ReplaceBuypassRootCertificateExtension").Run(log, null));
                 Assert.True(InStore(StoreName.Root, certificates[0]));
                 Assert.Contains("Access to the new Certificate added to the Network Service user.", log.Lines);
                 Assert.DoesNotContain(log.Lines, line => line != null && line.StartsWith("Error when setting certificate access"));
@@ -70,7 +70,7 @@ namespace Security.Tests
             using (var server = new SqlServerStandIn("FM SIMPLE\nFM.Documents.A SIMPLE\nFM.Documents.B FULL\nOther SIMPLE\n"))
             {
                 var log = new ListLogger();
-                Assert.True(Extension("004_SetSqlServerFullRecoveryExtensio").Run(log, server.ConnectionString("FM")));
+                Assert.True(Extension("SetSqlServerFullRecoveryExtension").Run(log, server.ConnectionString("FM")));
                 Assert.Equal(new[] { "FM FULL", "FM.Documents.A FULL", "FM.Documents.B FULL", "Other SIMPLE" }, server.State);
                 Assert.Equal(new[]
                 {
@@ -88,7 +88,7 @@ namespace Security.Tests
             {
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.Certificate=old\n RF.DnsIdentity=old\n RF.Id=old\nOther SIMPLE\n RF.Id=other\n"))
                 {
-                    Assert.True(Extension("003_RfCertificate20").Run(new ListLogger(), server.ConnectionString("FM")));
+                    Assert.True(Extension("RfCertificate_2_0").Run(new ListLogger(), server.ConnectionString("FM")));
                     Assert.All(rfRoots, certificate => Assert.True(InStore(StoreName.Root, certificate)));
                     Assert.True(InStore(StoreName.My, rf[0]));
                     Assert.Equal(new[]
@@ -108,7 +108,7 @@ namespace Security.Tests
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.DnsIdentity=\n RF.Id=\n"))
                 {
                     var log = new ListLogger();
-                    Assert.False(Extension("003_RfCertificate20").Run(log, server.ConnectionString("FM")));
+                    Assert.False(Extension("RfCertificate_2_0").Run(log, server.ConnectionString("FM")));
                     Assert.Contains("The certificate was installed but it was not possible to set it on the FM database.", log.Lines);
                     Assert.Contains("RF Certificate failed to install correctly.", log.Lines);
                     Assert.Contains("RF.Id=987654321", server.State);
@@ -119,12 +119,12 @@ namespace Security.Tests
         [Fact]
         public void NetworkServiceIsGrantedAccessInTheStoreThatEachNewCertificateWentInto()
         {
-            var fest = Certificates("001_FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
+            var fest = Certificates("FestCertificatesExtension", "BPClass2RootCA.cer", "BPClass2CA2.cer");
             WithoutRfCertificates(() => WithoutInStore(StoreName.Root, fest, () =>
             {
                 using (var server = new SqlServerStandIn("FM SIMPLE\n RF.Certificate=\n RF.DnsIdentity=\n RF.Id=\n"))
                 {
-                    var output = RunExample(server.ConnectionString("FM"), "001_FestCertificatesExtension", "003_RfCertificate20");
+                    var output = RunExample(server.ConnectionString("FM"), "FestCertificatesExtension", "RfCertificate_2_0");
                     string Granted(X509Certificate2 certificate, string store) =>
                         $"Granted NETWORK SERVICE access to \"{certificate.Subject}\" in LOCAL_MACHINE\\{store}.";
                     Assert.Contains(Granted(fest[1], "Root"), output);
@@ -138,7 +138,7 @@ namespace Security.Tests
         public void ParseReadsOneFieldOfASubject()
         {
             var parse = (Func<string, string, string>)Delegate.CreateDelegate(typeof(Func<string, string, string>),
-                Extension("003_RfCertificate20").GetType().GetMethod("Parse"));
+                Extension("RfCertificate_2_0").GetType().GetMethod("Parse"));
             const string subject = "CN=rf.example, SERIALNUMBER=123456789, O=Org, C=NO";
 
             Assert.Equal("rf.example", parse(subject, "CN"));
