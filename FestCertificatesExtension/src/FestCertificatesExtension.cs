@@ -123,8 +123,6 @@ namespace FestCertificatesExtension
             // AUTHORITY\NETWORK SERVICE" becomes "NETWORK SERVICE".
             var networkServiceUsername = sid.Translate(typeof (NTAccount)).Value.Split('\\')[1];
 
-            var di = GetDirectoryInfo();
-
             // Quotes in the subject are escaped so that it reaches the helper tool as one quoted
             // argument.
             var escapedSubject = subject.Replace("\"", "\\\"");
@@ -133,7 +131,7 @@ namespace FestCertificatesExtension
             {
                 Arguments = $@"-g -c LOCAL_MACHINE\Root -s ""{escapedSubject}"" -a ""{networkServiceUsername}""",
                 CreateNoWindow = true,
-                FileName = Path.Combine(di.FullName, "winhttpcertcfg.exe"),
+                FileName = Path.Combine(GetDirectoryInfo().FullName, "winhttpcertcfg.exe"),
                 UseShellExecute = true
             };
 
@@ -151,8 +149,7 @@ namespace FestCertificatesExtension
         /// </summary>
         private static DirectoryInfo GetDirectoryInfo()
         {
-            var di = System.IO.Directory.GetParent(Assembly.GetExecutingAssembly().Location);
-            return di;
+            return Directory.GetParent(Assembly.GetExecutingAssembly().Location);
         }
     }
 }

@@ -62,8 +62,7 @@ namespace ReplaceBuypassRootCertificateExtension
             {
                 try
                 {
-                    DirectoryInfo directoryInfo = GetDirectoryInfo();
-                    string filename = Path.Combine(directoryInfo.FullName, "bpcl3-ext.cer");
+                    string filename = Path.Combine(GetDirectoryInfo().FullName, "bpcl3-ext.cer");
 
                     // The certificate file is read from the directory of this assembly and loaded
                     // with an empty password.
@@ -128,12 +127,11 @@ namespace ReplaceBuypassRootCertificateExtension
             string networkServiceUser =
                 new SecurityIdentifier(WellKnownSidType.NetworkServiceSid, null)
                     .Translate(typeof(NTAccount)).Value.Split('\\')[1];
-            var directoryInfo = GetDirectoryInfo();
             ProcessStartInfo winHttpCertCfgSecurity = new ProcessStartInfo()
             {
                 Arguments = string.Format("-g -c LOCAL_MACHINE\\Root -s \"{0}\" -a \"{1}\"", subject.Replace("\"", "\\\""), networkServiceUser.Replace("\"", "\\\"")),
                 CreateNoWindow = true,
-                FileName = Path.Combine(directoryInfo.FullName, "winhttpcertcfg.exe"),
+                FileName = Path.Combine(GetDirectoryInfo().FullName, "winhttpcertcfg.exe"),
                 UseShellExecute = false,
                 RedirectStandardError = true 
             };
@@ -154,9 +152,7 @@ namespace ReplaceBuypassRootCertificateExtension
         }
         private static DirectoryInfo GetDirectoryInfo()
         {
-            string currentAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-            DirectoryInfo directoryInfo = Directory.GetParent(currentAssemblyLocation);
-            return directoryInfo;
+            return Directory.GetParent(Assembly.GetExecutingAssembly().Location);
         }
     }
 }

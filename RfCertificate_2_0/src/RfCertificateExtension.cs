@@ -329,14 +329,11 @@ namespace RfCertificate_2_0
             // Get the name (Network service is not included in BUILTIN\USERS)
             var accName = acc.Translate(typeof (NTAccount)).Value.Split(new[] {'\\'})[1];
 
-            // The tool is expected in the same folder as this assembly.
-            var dir = GetDirectoryInfo();
-
             var startInfo = new ProcessStartInfo
                 {
                     Arguments = string.Format("-g -c LOCAL_MACHINE\\{2} -s \"{0}\" -a \"{1}\"", subject, accName, store), 
                     CreateNoWindow = true, 
-                    FileName = Path.Combine(dir.FullName, "winhttpcertcfg.exe"),
+                    FileName = Path.Combine(GetDirectoryInfo().FullName, "winhttpcertcfg.exe"),
                     UseShellExecute = true
             };
 
@@ -383,8 +380,7 @@ namespace RfCertificate_2_0
         private static DirectoryInfo GetDirectoryInfo()
         {
             // The certificate files and winhttpcertcfg.exe are resolved relative to this folder.
-            var dirInfo = Directory.GetParent(Assembly.GetExecutingAssembly().Location);
-            return dirInfo;
+            return Directory.GetParent(Assembly.GetExecutingAssembly().Location);
         }
     }
 }
