@@ -282,7 +282,7 @@ namespace RfCertificate_2_0
                 var command = new SqlCommand(sqlString, sql);
                 // A null value would leave the parameter unsupplied, so null is written as an
                 // empty string.
-                command.Parameters.AddWithValue("@value", (object)thumbprint ?? string.Empty);
+                command.Parameters.AddWithValue("@value", thumbprint ?? string.Empty);
                 // True only when exactly one row matched. A missing 'RF.Certificate' row is not
                 // inserted and yields false.
                 return command.ExecuteNonQuery() == 1;
@@ -296,7 +296,7 @@ namespace RfCertificate_2_0
                 sql.Open();
                 var sqlString = "update SystemConfiguration set Value = @value where Id = 'RF.DnsIdentity'";
                 var command = new SqlCommand(sqlString, sql);
-                command.Parameters.AddWithValue("@value", (object)identity ?? string.Empty);
+                command.Parameters.AddWithValue("@value", identity ?? string.Empty);
                 return command.ExecuteNonQuery() == 1;
             }
         }
@@ -308,7 +308,7 @@ namespace RfCertificate_2_0
                 sql.Open();
                 var sqlString = "update SystemConfiguration set Value = @value where Id = 'RF.Id'";
                 var command = new SqlCommand(sqlString, sql);
-                command.Parameters.AddWithValue("@value", (object)id ?? string.Empty);
+                command.Parameters.AddWithValue("@value", id ?? string.Empty);
                 return command.ExecuteNonQuery() == 1;
             }
         }
