@@ -33,10 +33,10 @@ namespace FestCertificatesExtension
             var result = CertificateResultType.Success;
             log.LogStart();
 
-            var my = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             try
             {
-                my.Open(OpenFlags.ReadWrite);
+                store.Open(OpenFlags.ReadWrite);
             }
             catch (Exception ex)
             {
@@ -66,10 +66,10 @@ namespace FestCertificatesExtension
 
                         // The thumbprint lookup lets a rerun skip certificates that are already
                         // present, without logging them.
-                        var existingCertificates = my.Certificates.Find(X509FindType.FindByThumbprint, certificateToAdd.Thumbprint, false);
+                        var existingCertificates = store.Certificates.Find(X509FindType.FindByThumbprint, certificateToAdd.Thumbprint, false);
                         if (existingCertificates.Count == 0)
                         {
-                            my.Add(certificateToAdd);
+                            store.Add(certificateToAdd);
                             log.LogProgress($"{certificateToAdd.SubjectName.Name} installed.");
 
                             // Remember for proper access control
@@ -87,7 +87,7 @@ namespace FestCertificatesExtension
                 finally
                 {
                     // The store is closed even when a certificate fails to load.
-                    my.Close();
+                    store.Close();
                 }
             }    
 

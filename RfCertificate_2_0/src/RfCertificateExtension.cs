@@ -181,12 +181,12 @@ namespace RfCertificate_2_0
             log.LogStart(null);
 
             // Open the certificates store
-            var storeMy = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
 
             // Open it in ReadWrite mode
             try
             {
-                storeMy.Open(OpenFlags.ReadWrite);
+                store.Open(OpenFlags.ReadWrite);
             }
             catch (Exception ex)
             {
@@ -218,16 +218,16 @@ namespace RfCertificate_2_0
                                                         X509KeyStorageFlags.PersistKeySet);
 
                         // only add the certificate if it doesn't exist
-                        var certCollection = storeMy.Certificates.Find(X509FindType.FindByThumbprint,
-                                                                       cert.Thumbprint,
-                                                                       false);
+                        var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint,
+                                                                     cert.Thumbprint,
+                                                                     false);
                         // Matching on thumbprint keeps reruns from adding duplicates. friendlyName
                         // is set only when a certificate is actually added, so the access grant
                         // below runs only if at least one certificate was new.
                         if (certCollection.Count == 0)
                         {
                             // Add the certificate
-                            storeMy.Add(cert);
+                            store.Add(cert);
 
                             log.LogProgress(string.Format("{0} installed.", cert.SubjectName.Name));
                             // When both files are new, the subject of the last one added is the
@@ -244,7 +244,7 @@ namespace RfCertificate_2_0
                 finally
                 {
                     // Close the store
-                    storeMy.Close();
+                    store.Close();
                 }
             }
             if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName))
