@@ -44,7 +44,7 @@ namespace FestCertificatesExtension
                 result = CertificateResultType.NoAccess;
             }
 
-            string friendlyName = null;
+            string subject = null;
 
             // If the store could not be opened, nothing is installed and the result stays
             // NoAccess.
@@ -73,7 +73,7 @@ namespace FestCertificatesExtension
                             log.LogProgress($"{certificateToAdd.SubjectName.Name} installed.");
 
                             // Remember for proper access control
-                            friendlyName = certificateToAdd.Subject;
+                            subject = certificateToAdd.Subject;
                         }
                     });
                 }
@@ -93,12 +93,12 @@ namespace FestCertificatesExtension
 
             // Only the subject of the last certificate added in this run is kept. If both
             // certificates were already in the store, the access step is skipped.
-            if (result == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName))
+            if (result == CertificateResultType.Success && !string.IsNullOrWhiteSpace(subject))
             {
                 // Provide access to the Network Service user
                 try
                 {
-                    GiveNetworkServiceUserAccess(friendlyName);
+                    GiveNetworkServiceUserAccess(subject);
                     log.LogProgress("Access to the new Certificates added to the Network Service user.");
                 }
                 catch (Exception)

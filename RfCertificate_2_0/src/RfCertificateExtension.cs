@@ -79,7 +79,7 @@ namespace RfCertificate_2_0
                 success = CertificateResultType.NoAccess;
             }
 
-            string friendlyName = null;
+            string subject = null;
 
             if (success != CertificateResultType.NoAccess)
             {
@@ -101,7 +101,7 @@ namespace RfCertificate_2_0
                     store.Add(cert);
 
                     log.LogProgress("RF Certificate installed.");
-                    friendlyName = cert.Subject;
+                    subject = cert.Subject;
                     var thumbprint = cert.Thumbprint;
                     // Parse returns null when a field is absent, and the setters then store an
                     // empty string.
@@ -141,14 +141,14 @@ namespace RfCertificate_2_0
 
             // Access is granted only when the store add and all three database updates succeeded
             // and the certificate has a non-blank subject.
-            if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName))
+            if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(subject))
             {
                 // If we successfully added the certificate we need to give
                 // the network service read access to be able to do web service calls
                 try
                 {
                     // Give the network service user access to the private key
-                    GiveNetworkServiceUserAccess(friendlyName, "MY");
+                    GiveNetworkServiceUserAccess(subject, "MY");
 
                     log.LogProgress(
                         "Access to the new Certificate added to the Network Service user.");
@@ -193,7 +193,7 @@ namespace RfCertificate_2_0
                 log.LogProgress("The user does not have access to the Certificates Store. Exception:\n" + ex);
                 success = CertificateResultType.NoAccess;
             }
-            string friendlyName = null;
+            string subject = null;
             if (success != CertificateResultType.NoAccess)
             {
                 var fileNames = new List<string>
@@ -221,7 +221,7 @@ namespace RfCertificate_2_0
                         var certCollection = store.Certificates.Find(X509FindType.FindByThumbprint,
                                                                      cert.Thumbprint,
                                                                      false);
-                        // Matching on thumbprint keeps reruns from adding duplicates. friendlyName
+                        // Matching on thumbprint keeps reruns from adding duplicates. subject
                         // is set only when a certificate is actually added, so the access grant
                         // below runs only if at least one certificate was new.
                         if (certCollection.Count == 0)
@@ -232,7 +232,7 @@ namespace RfCertificate_2_0
                             log.LogProgress(string.Format("{0} installed.", cert.SubjectName.Name));
                             // When both files are new, the subject of the last one added is the
                             // one passed on.
-                            friendlyName = cert.Subject;
+                            subject = cert.Subject;
                         }
                     });
                 }
@@ -247,14 +247,14 @@ namespace RfCertificate_2_0
                     store.Close();
                 }
             }
-            if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(friendlyName))
+            if (success == CertificateResultType.Success && !string.IsNullOrWhiteSpace(subject))
             {
                 // If we successfully added the certificate we need to give
                 // the network service read access to be able to do web service calls
                 try
                 {
                     // Give the network service user access to the private key
-                    GiveNetworkServiceUserAccess(friendlyName, "Root");
+                    GiveNetworkServiceUserAccess(subject, "Root");
 
                     log.LogProgress("Access to the new Certificates added to the Network Service user.");
                 }
